@@ -5,15 +5,11 @@ using System.Text;
 namespace PvPRespawnTimer.Core;
 
 /// <summary>
-/// A credited hit as relayed through the server: victim, attacker, source and sender time.
+/// What both relayed packets carry: victim, attacker, source and sender time, behind a format version byte.
 /// </summary>
-public sealed class CombatEventPacket
+public abstract class CombatPacket
 {
     private const byte FormatVersion = 1;
-
-    private CombatEventPacket()
-    {
-    }
 
     public long VictimId { get; private set; }
     /// <summary>Settable: the server replaces it with its own record of the victim.</summary>
@@ -23,17 +19,14 @@ public sealed class CombatEventPacket
     public AttackSource Source { get; private set; }
     public long TimeMs { get; private set; }
 
-    public static CombatEventPacket FromHit(long victimId, string victimName, AttackerInfo attacker, long nowMs)
+    protected void Fill(long victimId, string victimName, AttackerInfo attacker, long nowMs)
     {
-        return new CombatEventPacket
-        {
-            VictimId = victimId,
-            VictimName = victimName,
-            AttackerId = attacker.PlayerId,
-            AttackerName = attacker.Name,
-            Source = attacker.Source,
-            TimeMs = nowMs,
-        };
+        VictimId = victimId;
+        VictimName = victimName;
+        AttackerId = attacker.PlayerId;
+        AttackerName = attacker.Name;
+        Source = attacker.Source;
+        TimeMs = nowMs;
     }
 
     public byte[] ToBytes()
@@ -47,19 +40,26 @@ public sealed class CombatEventPacket
             writer.Write(AttackerId);
             writer.Write(AttackerName ?? "");
             writer.Write((byte)Source);
+            WriteBody(writer);
             writer.Write(TimeMs);
             writer.Flush();
             return stream.ToArray();
         }
     }
 
-    /// <summary>Null for null, truncated, trailing bytes, unknown version or bad enum values.</summary>
-    public static CombatEventPacket FromBytes(byte[] bytes)
+    protected virtual void WriteBody(BinaryWriter writer)
     {
-        if (bytes == null)
-        {
-            return null;
-        }
+    }
+
+    /// <summary>False when the packet's own part is out of range.</summary>
+    protected virtual bool ReadBody(BinaryReader reader)
+    {
+        return true;
+    }
+
+    /// <summary>Null for null, truncated or longer input, an unknown version or an out-of-range value; never throws.</summary>
+    protected static T Read<T>(byte[] bytes) where T : CombatPacket, new()
+    {
         try
         {
             using (var stream = new MemoryStream(bytes, false))
@@ -69,27 +69,33 @@ public sealed class CombatEventPacket
                 {
                     return null;
                 }
-                var packet = new CombatEventPacket
-                {
-                    VictimId = reader.ReadInt64(),
-                    VictimName = reader.ReadString(),
-                    AttackerId = reader.ReadInt64(),
-                    AttackerName = reader.ReadString(),
-                };
-                byte source = reader.ReadByte();
+                var packet = new T { VictimId = reader.ReadInt64(), VictimName = reader.ReadString(), AttackerId = reader.ReadInt64(), AttackerName = reader.ReadString() };
+                packet.Source = (AttackSource)reader.ReadByte();
+                bool valid = packet.ReadBody(reader);
                 packet.TimeMs = reader.ReadInt64();
-                if (!Enum.IsDefined(typeof(AttackSource), (int)source) || stream.Position != stream.Length)
-                {
-                    return null;
-                }
-                packet.Source = (AttackSource)source;
-                return packet;
+                return valid && Enum.IsDefined(typeof(AttackSource), packet.Source) && stream.Position == stream.Length ? packet : null;
             }
         }
         catch (Exception)
         {
             return null;
         }
+    }
+}
+
+/// <summary>A credited hit as relayed through the server.</summary>
+public sealed class CombatEventPacket : CombatPacket
+{
+    public static CombatEventPacket FromHit(long victimId, string victimName, AttackerInfo attacker, long nowMs)
+    {
+        var packet = new CombatEventPacket();
+        packet.Fill(victimId, victimName, attacker, nowMs);
+        return packet;
+    }
+
+    public static CombatEventPacket FromBytes(byte[] bytes)
+    {
+        return Read<CombatEventPacket>(bytes);
     }
 
     public override string ToString()
@@ -99,110 +105,41 @@ public sealed class CombatEventPacket
     }
 }
 
-/// <summary>
-/// A PvP death as relayed through the server: victim, killer, source, final blow, position and sender time.
-/// </summary>
-public sealed class KillEventPacket
+/// <summary>A PvP death as relayed through the server, with its final blow and position.</summary>
+public sealed class KillEventPacket : CombatPacket
 {
-    private const byte FormatVersion = 1;
-
-    private KillEventPacket()
-    {
-    }
-
-    public long VictimId { get; private set; }
-    /// <summary>Settable: the server replaces it with its own record of the victim.</summary>
-    public string VictimName { get; set; }
-    public long AttackerId { get; private set; }
-    public string AttackerName { get; private set; }
-    public AttackSource Source { get; private set; }
     public FinalBlow FinalBlow { get; private set; }
     public float X { get; private set; }
     public float Y { get; private set; }
     public float Z { get; private set; }
-    public long TimeMs { get; private set; }
 
     public static KillEventPacket FromDeath(long victimId, string victimName, AttackerInfo killer, FinalBlow finalBlow, float x, float y, float z, long nowMs)
     {
-        return new KillEventPacket
-        {
-            VictimId = victimId,
-            VictimName = victimName,
-            AttackerId = killer.PlayerId,
-            AttackerName = killer.Name,
-            Source = killer.Source,
-            FinalBlow = finalBlow,
-            X = x,
-            Y = y,
-            Z = z,
-            TimeMs = nowMs,
-        };
+        var packet = new KillEventPacket { FinalBlow = finalBlow, X = x, Y = y, Z = z };
+        packet.Fill(victimId, victimName, killer, nowMs);
+        return packet;
     }
 
-    public byte[] ToBytes()
-    {
-        using (var stream = new MemoryStream())
-        using (var writer = new BinaryWriter(stream, Encoding.UTF8))
-        {
-            writer.Write(FormatVersion);
-            writer.Write(VictimId);
-            writer.Write(VictimName ?? "");
-            writer.Write(AttackerId);
-            writer.Write(AttackerName ?? "");
-            writer.Write((byte)Source);
-            writer.Write((byte)FinalBlow);
-            writer.Write(X);
-            writer.Write(Y);
-            writer.Write(Z);
-            writer.Write(TimeMs);
-            writer.Flush();
-            return stream.ToArray();
-        }
-    }
-
-    /// <summary>Null for null, truncated, trailing bytes, unknown version or bad enum values.</summary>
     public static KillEventPacket FromBytes(byte[] bytes)
     {
-        if (bytes == null)
-        {
-            return null;
-        }
-        try
-        {
-            using (var stream = new MemoryStream(bytes, false))
-            using (var reader = new BinaryReader(stream, Encoding.UTF8))
-            {
-                if (reader.ReadByte() != FormatVersion)
-                {
-                    return null;
-                }
-                var packet = new KillEventPacket
-                {
-                    VictimId = reader.ReadInt64(),
-                    VictimName = reader.ReadString(),
-                    AttackerId = reader.ReadInt64(),
-                    AttackerName = reader.ReadString(),
-                };
-                byte source = reader.ReadByte();
-                byte finalBlow = reader.ReadByte();
-                packet.X = reader.ReadSingle();
-                packet.Y = reader.ReadSingle();
-                packet.Z = reader.ReadSingle();
-                packet.TimeMs = reader.ReadInt64();
-                if (!Enum.IsDefined(typeof(AttackSource), (int)source) || !Enum.IsDefined(typeof(FinalBlow), (int)finalBlow)
-                    || stream.Position != stream.Length)
-                {
-                    return null;
-                }
-                packet.Source = (AttackSource)source;
-                packet.FinalBlow = (FinalBlow)finalBlow;
-                return packet;
-            }
-        }
-        catch (Exception)
-        {
-            return null;
-        }
+        return Read<KillEventPacket>(bytes);
+    }
+
+    protected override void WriteBody(BinaryWriter writer)
+    {
+        writer.Write((byte)FinalBlow);
+        writer.Write(X);
+        writer.Write(Y);
+        writer.Write(Z);
+    }
+
+    protected override bool ReadBody(BinaryReader reader)
+    {
+        FinalBlow = (FinalBlow)reader.ReadByte();
+        X = reader.ReadSingle();
+        Y = reader.ReadSingle();
+        Z = reader.ReadSingle();
+        return Enum.IsDefined(typeof(FinalBlow), FinalBlow);
     }
 
     public override string ToString()
