@@ -47,6 +47,7 @@ public sealed class JobTests : WorldTest
         // The fixture's only file was the old one: its extra delay (20) is in force and its 2 s duration clamped to 5.
         Assert.True(File.Exists(Path.Combine(W.Root, "config", "evtetix.PvPRespawnTimer.cfg")));
         Assert.Contains("Copied settings", File.ReadAllText(W.LogFile));
+        Assert.Contains("Config: combat=5s, extraDelay=20s", File.ReadAllText(W.LogFile));
         File.WriteAllText(ConfigPath, "[1 - Combat]\nPvpExtraRespawnDelaySeconds = 7\n");
         typeof(Plugin).GetMethod("CarryOverLegacyConfig", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(W.Plugin, null);
         Assert.Equal("[1 - Combat]\nPvpExtraRespawnDelaySeconds = 7\n", File.ReadAllText(ConfigPath));
@@ -199,6 +200,12 @@ public sealed class JobTests : WorldTest
         FramesUntilRespawn();
         W.Frames(0.5f);
         Assert.Empty(W.OverlayLines());
+
+        int holders = Resources.FindObjectsOfTypeAll<GameObject>().Length;
+        SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Null;
+        UI.DeathOverlay.Register();
+        SystemInfo.graphicsDeviceType = UnityEngine.Rendering.GraphicsDeviceType.Vulkan;
+        Assert.Equal(holders, Resources.FindObjectsOfTypeAll<GameObject>().Length);
     }
 
     [Fact]

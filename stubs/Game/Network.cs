@@ -51,8 +51,6 @@ public sealed class ZDO
     public string GetString(int hash, string defaultValue = "") => m_values.TryGetValue(hash, out object value) && value is string s ? s : defaultValue;
 
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-
-    public bool GetBool(int hash, bool defaultValue = false) => m_values.TryGetValue(hash, out object value) && value is bool b ? b : defaultValue;
 }
 
 public sealed class ZDOMan
