@@ -45,12 +45,13 @@ internal static class TrapSources
         source = null;
         Piece piece = trap.GetComponentInParent<Piece>();
         ZNetView view = piece != null ? piece.GetComponent<ZNetView>() : null;
-        if (view == null || !view.IsValid() || piece.GetCreator() == 0L)
+        long creatorId = view != null && view.IsValid() ? piece.GetCreator() : 0L;
+        if (creatorId == 0L)
         {
             return false;
         }
 
-        source = new TrapSource(piece.GetCreator(), view.GetZDO().GetString(CreatorNameKey));
+        source = new TrapSource(creatorId, view.GetZDO().GetString(CreatorNameKey));
         return true;
     }
 

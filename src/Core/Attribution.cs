@@ -58,30 +58,34 @@ public static class Attribution
 {
     public static AttackerInfo Resolve(AttackFacts facts, long selfId, AttributionSettings settings, CombatLedger ledger, double now)
     {
-        AttackerInfo info;
+        bool counted;
         switch (facts.Source)
         {
-            case AttackSource.Player:
-                info = new AttackerInfo(facts.Id, facts.Name, AttackSource.Player, now);
-                break;
             case AttackSource.Tame:
-                info = settings.CountTames ? new AttackerInfo(facts.Id, facts.Name, AttackSource.Tame, now) : null;
+                counted = settings.CountTames;
                 break;
             case AttackSource.Summon:
-                info = settings.CountSummons ? new AttackerInfo(facts.Id, facts.Name, AttackSource.Summon, now) : null;
+                counted = settings.CountSummons;
                 break;
             case AttackSource.Trap:
-                info = settings.CountTrapsAndDefenses ? new AttackerInfo(facts.Id, facts.Name, AttackSource.Trap, now) : null;
+                counted = settings.CountTrapsAndDefenses;
                 break;
             case AttackSource.DamageOverTime:
-                AttackerInfo stored = settings.CountDamageOverTime ? ledger.GetDotSource(facts.Kind) : null;
-                info = stored != null ? stored.With(AttackSource.DamageOverTime, now) : null;
+                counted = settings.CountDamageOverTime;
                 break;
             default:
-                info = null;
+                counted = true;
                 break;
         }
+        if (!counted)
+        {
+            return null;
+        }
 
+        // A tick carries no attacker of its own: it is credited to whoever the ledger holds for its kind.
+        AttackerInfo info = facts.Source == AttackSource.DamageOverTime
+            ? ledger.GetDotSource(facts.Kind)?.With(AttackSource.DamageOverTime, now)
+            : new AttackerInfo(facts.Id, facts.Name, facts.Source, now);
         if (info == null || info.PlayerId == 0 || info.PlayerId == selfId)
         {
             return null;
