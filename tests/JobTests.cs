@@ -285,7 +285,7 @@ public sealed class JobTests : WorldTest
     {
         Console.instance.TryRunCommand("pvprt_preview 3");
         W.Frames(1f);
-        Assert.Equal(new[] { "Killed by <b>Preview</b>", "Respawning in 2" }, W.OverlayLines());
+        Assert.Equal(new[] { "Killed by Preview", "Respawning in 2" }, W.OverlayLines());
         Console.instance.TryRunCommand("pvprt_overlay");
         Assert.StartsWith("Death overlay: visible=True, sortingOrder=1,", Console.instance.m_lines.Last());
         Console.instance.TryRunCommand("pvprt_preview 0");

@@ -208,7 +208,7 @@ internal sealed class DeathOverlay : MonoBehaviour
             double left = _previewUntil - ModState.Clock.Now;
             if (left > 0)
             {
-                name = "<b>Preview</b>";
+                name = "Preview";
                 // Seconds round up, so 1.8 s left shows 2 and 0.2 s shows 1; the line never shows
                 // 0 before the preview ends.
                 seconds = (int)System.Math.Ceiling(left);
