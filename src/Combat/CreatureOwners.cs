@@ -24,11 +24,11 @@ internal static class CreatureOwners
         Log.Debug($"Tamed by {tamer.GetPlayerName()}: {tameable.name}");
     }
 
-    public static bool TryGetOwner(Character creature, out long ownerId, out string ownerName, out bool ownerIsBiga)
+    public static bool TryGetOwner(Character creature, out long ownerId, out string ownerName, out bool isSummon)
     {
         ownerId = 0L;
         ownerName = null;
-        ownerIsBiga = false;
+        isSummon = false;
         ZNetView view = creature.GetComponent<ZNetView>();
         if (view == null || !view.IsValid())
         {
@@ -42,7 +42,7 @@ internal static class CreatureOwners
         {
             ownerId = zdo.GetLong(ZDOVars.s_summonerID);
             ownerName = zdo.GetString(ZDOVars.s_summonerName);
-            ownerIsBiga = ownerId != 0L;
+            isSummon = ownerId != 0L;
         }
         return ownerId != 0L;
     }

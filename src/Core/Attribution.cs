@@ -23,10 +23,10 @@ public sealed class AttackFacts
         return new AttackFacts(AttackSource.Player, id, name, default);
     }
 
-    /// <summary>A creature's hit, credited to its owner; ownerIsBiga true means a summon, false a tame.</summary>
-    public static AttackFacts FromCreatureOwner(long ownerId, string ownerName, bool ownerIsBiga)
+    /// <summary>A creature's hit, credited to its owner; isSummon true means a summon, false a tame.</summary>
+    public static AttackFacts FromCreatureOwner(long ownerId, string ownerName, bool isSummon)
     {
-        return new AttackFacts(ownerIsBiga ? AttackSource.Summon : AttackSource.Tame, ownerId, ownerName, default);
+        return new AttackFacts(isSummon ? AttackSource.Summon : AttackSource.Tame, ownerId, ownerName, default);
     }
 
     public static AttackFacts FromPiece(long creatorId, string creatorName)

@@ -28,10 +28,10 @@ internal static class PlayerHitPatch
             {
                 facts = AttackFacts.FromPlayer(player.GetPlayerID(), player.GetPlayerName());
             }
-            else if (CreatureOwners.TryGetOwner(attacker, out long ownerId, out string ownerName, out bool ownerIsBiga)
+            else if (CreatureOwners.TryGetOwner(attacker, out long ownerId, out string ownerName, out bool isSummon)
                      && !CreatureOwners.IsLocalPlayerName(ownerName))
             {
-                facts = AttackFacts.FromCreatureOwner(ownerId, ownerName, ownerIsBiga);
+                facts = AttackFacts.FromCreatureOwner(ownerId, ownerName, isSummon);
             }
             else
             {
