@@ -121,9 +121,8 @@ internal sealed class DeathOverlay : MonoBehaviour
 
     private static void AddLocalization()
     {
-        string english = "English";
         CustomLocalization localization = LocalizationManager.Instance.GetLocalization();
-        localization.AddTranslation(ref english, new System.Collections.Generic.Dictionary<string, string>
+        localization.AddTranslation("English", new System.Collections.Generic.Dictionary<string, string>
         {
             { "pvprt_killed_by", "Killed by {name}" },
             { "pvprt_respawning_in", "Respawning in {seconds}" }
@@ -433,7 +432,7 @@ internal sealed class DeathOverlay : MonoBehaviour
                 sorting = System.Math.Max(_gameCanvas.sortingOrder, root.sortingOrder);
                 Log.Info($"DeathOverlay: loading screen canvas '{_gameCanvas.name}' (root '{root.name}', {root.renderMode}, " +
                          $"sortingOrder {_gameCanvas.sortingOrder}/{root.sortingOrder}, scale {root.scaleFactor:0.###}); " +
-                         $"overlay sortingOrder {System.Math.Min(sorting + 1, 32767)}");
+                         $"overlay sortingOrder {System.Math.Min(sorting + 1, short.MaxValue)}");
             }
             else
             {
