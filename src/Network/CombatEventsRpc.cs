@@ -31,7 +31,7 @@ internal static class CombatEventsRpc
         _killRpc = NetworkManager.Instance.AddRPC("KillEvent", ServerReceiveKill, ClientReceiveKill);
 
         CustomLocalization localization = LocalizationManager.Instance.GetLocalization();
-        localization.AddTranslation("English", new System.Collections.Generic.Dictionary<string, string>
+        localization.AddTranslation("English", new Dictionary<string, string>
         {
             { AnnounceToken, "{0} was killed by {1}" },
         });
@@ -120,15 +120,15 @@ internal static class CombatEventsRpc
             packet.VictimName = victimName;
 
             // Each accepted hit goes to the combat log file (when enabled) and to the debug log.
-            string hitLine = PvPRespawnTimer.Core.CombatLogFormat.HitLine(DateTime.Now, packet);
+            string hitLine = CombatLogFormat.HitLine(DateTime.Now, packet);
             CombatLogFile.Append(hitLine);
             Log.Debug("[server] " + hitLine);
 
-            byte[] bytes2 = packet.ToBytes();
-            Broadcast(_combatRpc, bytes2);
+            byte[] relayed = packet.ToBytes();
+            Broadcast(_combatRpc, relayed);
             if (!ZNet.instance.IsDedicated())
             {
-                HandleCombatOnClient(bytes2);
+                HandleCombatOnClient(relayed);
             }
         }
         catch (Exception e)
@@ -156,15 +156,15 @@ internal static class CombatEventsRpc
 
             packet.VictimName = victimName;
 
-            string line = PvPRespawnTimer.Core.CombatLogFormat.KillLine(DateTime.Now, packet);
+            string line = CombatLogFormat.KillLine(DateTime.Now, packet);
             CombatLogFile.Append(line);
             Log.Info("[server] " + line); // one line per death
 
-            byte[] bytes2 = packet.ToBytes();
-            Broadcast(_killRpc, bytes2);
+            byte[] relayed = packet.ToBytes();
+            Broadcast(_killRpc, relayed);
             if (!ZNet.instance.IsDedicated())
             {
-                HandleKillOnClient(bytes2);
+                HandleKillOnClient(relayed);
             }
         }
         catch (Exception e)
@@ -290,8 +290,8 @@ internal static class CombatEventsRpc
             ? Localization.instance.Localize("$" + AnnounceToken)
             : "{0} was killed by {1}";
         string text = string.Format(format,
-            Core.TextSanitizer.Clean(packet.VictimName),
-            Core.TextSanitizer.Clean(packet.AttackerName));
+            TextSanitizer.Clean(packet.VictimName),
+            TextSanitizer.Clean(packet.AttackerName));
 
         if (Chat.instance != null)
         {
