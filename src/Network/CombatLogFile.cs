@@ -17,7 +17,7 @@ internal static class CombatLogFile
 
     public static string Folder
     {
-        get { return Path.Combine(BepInEx.Paths.BepInExRootPath, "PvPRespawnTimer"); }
+        get { return Path.Combine(Paths.BepInExRootPath, "PvPRespawnTimer"); }
     }
 
     public static void Append(string line)

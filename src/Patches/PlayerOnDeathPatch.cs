@@ -59,7 +59,7 @@ internal static class PlayerOnDeathPatch
         {
             FinalBlow blow = FinalBlowClassifier.Classify(player, ___m_lastHit, last, ModState.Clock.Now);
             Log.Debug($"Died while In Combat: credit {last}, final blow {blow}");
-            global::PvPRespawnTimer.Network.CombatEventsRpc.SendKill(player, last, blow);
+            Network.CombatEventsRpc.SendKill(player, last, blow);
         }
         catch (System.Exception exception)
         {
