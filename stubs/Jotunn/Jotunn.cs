@@ -120,7 +120,7 @@ namespace Jotunn.Entities
     public sealed class CustomLocalization
     {
         /// <summary>Words for the game's current language go straight into its Localization.</summary>
-        public void AddTranslation(in string language, Dictionary<string, string> words)
+        public void AddTranslation(string language, Dictionary<string, string> words)
         {
             if (language == Localization.instance.GetSelectedLanguage())
             {
